@@ -38,17 +38,12 @@ namespace LsaInstaller.Services
 
             // A missing startup.rphs reads as empty, so this check fails instead of throwing.
             string startup = Fs.ReadText(Path.Combine(gtaPath, "startup.rphs")) ?? "";
-            // Either a ReloadAllPlugins line or a LoadPlugin line for the plugin (quoted or not)
-            // passes. Multiline anchors both patterns to the start of a line.
-            bool rphsOk =
-                Regex.IsMatch(startup, @"^\s*ReloadAllPlugins\b", RegexOptions.IgnoreCase | RegexOptions.Multiline) ||
-                Regex.IsMatch(startup, @"^\s*LoadPlugin\s+""?LosSantosAlive\.dll", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            add("Loads automatically with RAGE Plugin Hook", rphsOk);
+            add("Loads automatically with RAGE Plugin Hook", LoadsAutomatically(startup));
 
-            // Only dependencies required for this mode are counted. Any status other than Ready is
+            // Only dependencies required for this mode are counted. Any state other than Installed is
             // listed.
             var missingReqs = Requirements.Dependencies
-                .Where(d => Requirements.IsRequired(d, mode) && Requirements.Check(gtaPath, d, out _) != Requirements.Status.Ready)
+                .Where(d => Requirements.IsRequired(d, mode) && Requirements.Check(gtaPath, d, out _) != Requirements.State.Installed)
                 .Select(d => d.Label)
                 .ToList();
             add("Required mods up to date", missingReqs.Count == 0,
@@ -65,5 +60,11 @@ namespace LsaInstaller.Services
             // reflection.
             return new { checks, ok = checks.All(c => (bool)c.GetType().GetProperty("ok").GetValue(c)) };
         }
+
+        public static bool LoadsAutomatically(string startup) =>
+            // Either a ReloadAllPlugins line or a LoadPlugin line for the plugin (quoted or not)
+            // passes. Multiline anchors both patterns to the start of a line.
+            Regex.IsMatch(startup, @"^\s*ReloadAllPlugins\b", RegexOptions.IgnoreCase | RegexOptions.Multiline) ||
+                Regex.IsMatch(startup, @"^\s*LoadPlugin\s+""?LosSantosAlive\.dll", RegexOptions.IgnoreCase | RegexOptions.Multiline);
     }
 }

@@ -209,28 +209,30 @@ namespace LsaInstaller.Services
 
             foreach (var file in files)
             {
-                string normalized = Normalize(file);
+                // Only the separators change: a leading '/' (a Unix or UNC root) must stay, or the
+                // root found below would never prefix the file paths again.
+                string normalized = file.Replace('\\', '/');
                 var dep = MatchMarker(normalized.ToLowerInvariant(), out string marker);
                 if (dep != null)
                 {
                     int index = normalized.ToLowerInvariant().LastIndexOf(marker, StringComparison.Ordinal);
-                    // Unlike the zip case, the root here has no trailing slash and uses
-                    // backslashes again so it can be compared with EnumerateFiles paths. For
-                    // example, "C:/mods/pkg/plugins/a.dll" gives "C:\\mods\\pkg".
-                    matches.Add((dep, normalized.Substring(0, index).TrimEnd('/').Replace('/', '\\')));
+                    // Unlike the zip case, the root here has no trailing slash and uses the
+                    // system's separator again so it can be compared with EnumerateFiles paths. For
+                    // example, on Windows "C:/mods/pkg/plugins/a.dll" gives "C:\\mods\\pkg".
+                    matches.Add((dep, normalized.Substring(0, index).TrimEnd('/').Replace('/', Path.DirectorySeparatorChar)));
                 }
             }
 
             if (matches.Count == 0)
                 throw new InstallerException(name + " doesn't contain any of the mods LSA needs.");
 
-            string baseFolder = matches.Select(m => m.Base).OrderBy(b => b.Split('\\').Length).First();
+            string baseFolder = matches.Select(m => m.Base).OrderBy(b => b.Split(Path.DirectorySeparatorChar).Length).First();
             int filesCopied = 0;
             foreach (var file in files)
             {
-                // Adding "\\" stops a sibling such as "pkg2" from matching the root "pkg". Files
-                // outside the root are not copied.
-                if (file.StartsWith(baseFolder + "\\", StringComparison.OrdinalIgnoreCase))
+                // Adding the separator stops a sibling such as "pkg2" from matching the root "pkg".
+                // Files outside the root are not copied.
+                if (file.StartsWith(baseFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     // The +1 skips the separator after the root.
                     string relative = file.Substring(baseFolder.Length + 1);

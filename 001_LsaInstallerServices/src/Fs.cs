@@ -12,13 +12,13 @@ namespace LsaInstaller.Services
         /// </summary>
         public static string Inside(string root, string relative)
         {
-            // The trailing separator stops "C:\\Games\\GTA" from accepting "C:\\Games\\GTA2\\x" as
-            // a prefix match.
-            string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            // The trailing separator (the system's own, '\\' on Windows) stops "C:\\Games\\GTA" from
+            // accepting "C:\\Games\\GTA2\\x" as a prefix match.
+            string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(rootFull, relative));
             // The second test lets a relative path of "" or "." resolve to the root itself.
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(full + "\\", rootFull, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(full + Path.DirectorySeparatorChar, rootFull, StringComparison.OrdinalIgnoreCase))
                 throw new InstallerException("Refusing to write outside the GTA V folder.");
             return full;
         }

@@ -24,6 +24,13 @@ namespace LsaInstaller.Tests
         }
     }
 
+    internal static class Json
+    {
+        /// <summary>A service's answer as the page reads it.</summary>
+        public static Dictionary<string, object> Of(object answer) =>
+            (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(new JavaScriptSerializer().Serialize(answer));
+    }
+
     internal static class Temp
     {
         public static string Folder()

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using LsaInstaller.Services;
+using Xunit;
+
+namespace LsaInstaller.Tests
+{
+    public class NodeRuntimeTests
+    {
+        [Fact]
+        public void FailsOfflineThenAdoptsOnlyThePinnedBuild()
+        {
+            Assert.Equal("v22.12.0", NodeRuntime.Version);
+            if (File.Exists(NodeRuntime.CachedExe)) File.Delete(NodeRuntime.CachedExe);
+
+            // No network here: every mirror fails and the message says what to do.
+            var offline = Assert.ThrowsAny<AggregateException>(() => NodeRuntime.EnsureAsync().Wait()).GetBaseException();
+            Assert.IsType<InstallerException>(offline);
+            Assert.StartsWith("Couldn't download Node.js, which LSA's voice server runs on. Check your internet connection and click Install again.", offline.Message);
+
+            string other = Temp.Write(Path.Combine(Temp.Folder(), "node.exe"), "not node");
+            Assert.False(NodeRuntime.TryAdopt(other));
+            Assert.False(NodeRuntime.TryAdopt(null));
+
+            string node = Environment.GetEnvironmentVariable("LSA_TEST_NODE_EXE");
+            Assert.True(File.Exists(node), "test.sh provides node.exe of the pinned build in LSA_TEST_NODE_EXE");
+            Assert.True(NodeRuntime.TryAdopt(node));
+            Assert.Equal(new FileInfo(node).Length, new FileInfo(NodeRuntime.CachedExe).Length);
+            Assert.Equal(NodeRuntime.CachedExe, NodeRuntime.EnsureAsync().Result);
+        }
+    }
+}

@@ -26,13 +26,8 @@ status=0
 xvfb-run -a mono "$runner" \
   tests/LsaInstaller.Tests/bin/Debug/net48/LsaInstaller.Tests.dll \
   tests/LosSantosAlive.API.Tests/bin/Debug/net48/LosSantosAlive.API.Tests.dll \
-  -noshadow -parallel none -xml "$results/results.xml" || status=$?
-python3 - "$results/results.xml" <<'PY'
-import sys, xml.etree.ElementTree as ET
-tests = ET.parse(sys.argv[1]).getroot().iter("assembly")
-total = failed = skipped = 0
-for a in tests:
-    total += int(a.get("total")); failed += int(a.get("failed")) + int(a.get("errors", 0)); skipped += int(a.get("skipped"))
-print("%d passed, %d failed, %d skipped" % (total - failed - skipped, failed, skipped))
-PY
+  -noshadow -parallel none | tee "$results/output.txt" || status=$?
+# The runner's totals as one closing line.
+awk '/Total: [0-9]+, Errors/ { gsub(",", ""); t += $3; e += $5; f += $7; s += $9 }
+     END { printf "%d passed, %d failed, %d skipped\n", t - e - f - s, e + f, s }' "$results/output.txt"
 exit $status

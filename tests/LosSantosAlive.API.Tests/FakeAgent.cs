@@ -17,24 +17,32 @@ namespace LosSantosAlive.API.Tests
     {
         private readonly JavaScriptSerializer _json = new JavaScriptSerializer();
         private readonly BlockingCollection<Dictionary<string, object>> _received = new BlockingCollection<Dictionary<string, object>>();
-        private volatile bool _stopped;
+        private readonly object _gate = new object();
+        private readonly Thread _thread;
+        private bool _stopped;
         private NamedPipeServerStream _pipe;
         private StreamWriter _writer;
 
         public FakeAgent()
         {
-            new Thread(Serve) { IsBackground = true }.Start();
+            _thread = new Thread(Serve) { IsBackground = true };
+            _thread.Start();
         }
 
         private void Serve()
         {
-            while (!_stopped)
+            while (true)
             {
                 try
                 {
-                    using (var pipe = new NamedPipeServerStream("LosSantosAlive.Api.V1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    NamedPipeServerStream pipe;
+                    lock (_gate)
                     {
-                        _pipe = pipe;
+                        if (_stopped) return;
+                        pipe = _pipe = new NamedPipeServerStream("LosSantosAlive.Api.V1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    }
+                    using (pipe)
+                    {
                         pipe.WaitForConnection();
                         _writer = new StreamWriter(pipe) { AutoFlush = true };
                         var reader = new StreamReader(pipe);
@@ -70,8 +78,12 @@ namespace LosSantosAlive.API.Tests
 
         public void Dispose()
         {
-            _stopped = true;
-            try { _pipe?.Dispose(); } catch { }
+            lock (_gate)
+            {
+                _stopped = true;
+                try { _pipe?.Dispose(); } catch { }
+            }
+            _thread.Join(5000);
         }
     }
 
@@ -91,8 +103,8 @@ namespace LosSantosAlive.API.Tests
         {
             LsaApi.Shutdown();
             Agent.Dispose();
-            // The client's threads notice the shutdown within a second.
-            Thread.Sleep(1300);
+            // The client's connector notices the shutdown within one retry, 1.75 seconds at most.
+            Thread.Sleep(2000);
         }
 
         /// <summary>Waits for a condition set on the API's fiber.</summary>

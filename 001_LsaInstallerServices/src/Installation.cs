@@ -31,9 +31,7 @@ namespace LsaInstaller.Services
             // already there.
             string serverNode = Fs.Inside(gtaPath, Path.Combine(Microphones.ServerDir(gtaPath), "node.exe"));
             NodeRuntime.TryAdopt(serverNode);
-            string node = await NodeRuntime.EnsureAsync(nodeProgress).ConfigureAwait(false);
-            if (!string.Equals(Path.GetFullPath(node), Path.GetFullPath(serverNode), StringComparison.OrdinalIgnoreCase))
-                Fs.CopyFile(node, serverNode);
+            Fs.CopyFile(await NodeRuntime.EnsureAsync(nodeProgress).ConfigureAwait(false), serverNode);
 
             if (hadConfig) File.Copy(configPath, configPath + "." + Fs.Timestamp() + ".bak", true);
             string text = LsaConfig.Read(gtaPath) ?? "";

@@ -54,10 +54,15 @@ namespace LsaInstaller.Tests
         public void LinkWindowSavesTheKeyIntoTheGameAndExitsZero()
         {
             string game = TestGame.New();
-            Temp.Write(LsaConfig.ConfigPath(game), "Language=English\r\n");
+            using (var gateway = new Server("GenesisGateway.exe", Temp.FreePort(), "gsk_test_0123456789abcdef=12.50"))
             using (var window = new Window("LsaLink.exe", "--provider genesis --gta \"" + game + "\""))
             {
+                Temp.Write(LsaConfig.ConfigPath(game), "Language=English\r\nGenesisGatewayUrl=" + gateway.Url + "\r\n");
                 Assert.Equal(true, Window.Result(window.Ask("init"))["link"]);
+                // The page sends no game; the key is checked at the gateway of the game given by --gta.
+                var key = Window.Result(window.Ask("validateGenesis", new { key = "gsk_test_0123456789abcdef", gtaPath = "" }));
+                Assert.Equal("ok", key["status"]);
+                Assert.Equal(12.5m, System.Convert.ToDecimal(key["availableUsd"]));
                 var info = Window.Result(window.Ask("linkInfo"));
                 Assert.Equal("genesis", info["provider"]);
                 Assert.Equal(false, info["hasGenesisKey"]);

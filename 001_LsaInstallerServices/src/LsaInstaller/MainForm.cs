@@ -98,7 +98,7 @@ namespace LsaInstaller
                 case "padCaptureStop": _pad.Stop(); return true;
                 case "validateGemini": return Gemini.ValidateAsync(arg("key"));
                 case "validateGenesis":
-                    return Genesis.ValidateAsync(arg("key"), LsaConfig.Get(LsaConfig.Read(arg("gtaPath")), "GenesisGatewayUrl"));
+                    return Genesis.ValidateAsync(arg("key"), LsaConfig.Get(LsaConfig.Read(Branding.IsLink ? ProviderLink.GtaPath : arg("gtaPath")), "GenesisGatewayUrl"));
                 case "genesisConnectAvailable": return _genesisConnect.IsAvailableAsync();
                 case "genesisConnect": return _genesisConnect.RunAsync();
                 case "genesisConnectCancel": _genesisConnect.Cancel(); return true;

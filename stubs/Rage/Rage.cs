@@ -78,8 +78,6 @@ namespace Rage
         }
 
         public static void Yield() => Thread.Sleep(16);
-
-        public static void Sleep(int milliseconds) => Thread.Sleep(milliseconds);
     }
 
     public static class Game

@@ -171,6 +171,7 @@ namespace LosSantosAlive.API.Tests
             Agent.Next("requestSpecialTurn");
 
             LsaApi.Shutdown();
+            Assert.Equal(request["clientId"], Agent.Next("clientDisconnect")["clientId"]);
             Eventually(() => !fiber.IsAlive);
             Assert.True(action.Success);
             Assert.False(turn.Success);

@@ -710,7 +710,9 @@ namespace LosSantosAlive.API.Internal
 
         /// <summary>
         /// Order matters. shuttingDown is set first so Send refuses new work and the threads and
-        /// the fiber leave their loops. Running lifecycles get their Stop callbacks. Awaitable
+        /// the fiber leave their loops. Running lifecycles get their Stop callbacks. Once the
+        /// writer thread has left, clientDisconnect is written to the pipe directly, since Send
+        /// refuses it, and the pipe is closed after it. Awaitable
         /// callbacks receive "api_shutdown" before the callback tables are cleared, and after that
         /// non-awaitable callbacks are dropped without being called. initialized is cleared last so
         /// a later Initialize starts fresh.
@@ -722,12 +724,15 @@ namespace LosSantosAlive.API.Internal
             StopAllLocalLifecycles("api_shutdown");
             try
             {
-                Send(new ApiWireMessage
+                if (writerThread != null) writerThread.Join(1000);
+                StreamWriter local;
+                lock (Sync) local = connected ? writer : null;
+                if (local != null) local.WriteLine(ApiProtocol.Serialize(new ApiWireMessage
                 {
                     Type = "clientDisconnect",
                     ApiVersion = "1.0",
                     ClientId = ClientId
-                });
+                }));
             }
             catch { }
 

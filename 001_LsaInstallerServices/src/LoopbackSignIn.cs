@@ -95,7 +95,7 @@ namespace LsaInstaller.Services
             response.Close();
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -13,7 +13,7 @@ namespace LsaInstaller.Tests
         [Fact]
         public void GenesisKeyCheckReadsTheAccount()
         {
-            using (var gateway = new Server("GenesisGateway.exe", Temp.FreePort(),
+            using (var gateway = new Server("GenesisGateway.exe", LoopbackSignIn.FreePort(),
                 "gsk_live_credit0000000000000=12.50 gsk_live_empty00000000000000=0 gsk_live_onhold0000000000000=3:hold"))
             {
                 Assert.Equal("ok", Status(Genesis.ValidateAsync("gsk_live_credit0000000000000", gateway.Url + "/").Result));
@@ -23,7 +23,7 @@ namespace LsaInstaller.Tests
                 Assert.Equal("invalid", Status(Genesis.ValidateAsync("gsk_live_unknown000000000000", gateway.Url).Result));
                 Assert.Equal("invalid", Status(Genesis.ValidateAsync("sk-not-a-genesis-key", gateway.Url).Result));
             }
-            Assert.Equal("offline", Status(Genesis.ValidateAsync("gsk_live_credit0000000000000", "http://127.0.0.1:" + Temp.FreePort()).Result));
+            Assert.Equal("offline", Status(Genesis.ValidateAsync("gsk_live_credit0000000000000", "http://127.0.0.1:" + LoopbackSignIn.FreePort()).Result));
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace LsaInstaller.Tests
                 Assert.Equal("Sign in with Patreon to activate LSA Pro.",
                     Assert.Throws<InstallerException>(() => ProActivation.EnsureInstallable("")).Message);
             }
-            Environment.SetEnvironmentVariable("LSA_PRO_SERVER", "http://127.0.0.1:" + Temp.FreePort());
+            Environment.SetEnvironmentVariable("LSA_PRO_SERVER", "http://127.0.0.1:" + LoopbackSignIn.FreePort());
             Assert.Equal(false, ProActivation.IsAvailableAsync().Result);
             Assert.Equal("Couldn't reach LSA Pro activation. Check your internet connection and try again.",
                 Assert.Throws<AggregateException>(() => ProActivation.RedeemAsync("ABCD-EFGH-IJKL-MNOP").Wait()).GetBaseException().Message);

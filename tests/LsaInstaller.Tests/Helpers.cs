@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Web.Script.Serialization;
+using LsaInstaller.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -46,15 +45,6 @@ namespace LsaInstaller.Tests
             File.WriteAllText(path, text);
             return path;
         }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
     }
 
     /// <summary>A program of this build started under Mono, such as a server stand-in or the installer window.</summary>
@@ -93,7 +83,7 @@ namespace LsaInstaller.Tests
 
         public string Url { get; }
 
-        public static Server Pro() => new Server("ProServer.exe", Temp.FreePort());
+        public static Server Pro() => new Server("ProServer.exe", LoopbackSignIn.FreePort());
     }
 
     /// <summary>The installer's window, driven as its page would: one message a line in, one answer a line out.</summary>

@@ -12,7 +12,7 @@ namespace LsaInstaller.Tests
         public void InstallerAnswersCommandsThroughItsServices()
         {
             string game = TestGame.New();
-            using (var gateway = new Server("GenesisGateway.exe", Temp.FreePort(), "gsk_test_0123456789abcdef=7.25"))
+            using (var gateway = new Server("GenesisGateway.exe", LoopbackSignIn.FreePort(), "gsk_test_0123456789abcdef=7.25"))
             using (var window = new Window("LsaInstaller.exe"))
             {
                 Assert.Equal(false, Window.Result(window.Ask("init"))["link"]);
@@ -54,7 +54,7 @@ namespace LsaInstaller.Tests
         public void LinkWindowSavesTheKeyIntoTheGameAndExitsZero()
         {
             string game = TestGame.New();
-            using (var gateway = new Server("GenesisGateway.exe", Temp.FreePort(), "gsk_test_0123456789abcdef=12.50"))
+            using (var gateway = new Server("GenesisGateway.exe", LoopbackSignIn.FreePort(), "gsk_test_0123456789abcdef=12.50"))
             using (var window = new Window("LsaLink.exe", "--provider genesis --gta \"" + game + "\""))
             {
                 Temp.Write(LsaConfig.ConfigPath(game), "Language=English\r\nGenesisGatewayUrl=" + gateway.Url + "\r\n");

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
-using System.Text;
+using StandIns;
 
 namespace GenesisGateway
 {
@@ -36,22 +36,12 @@ namespace GenesisGateway
                 string key = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : "";
                 Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath);
                 if (context.Request.HttpMethod != "GET" || context.Request.Url.AbsolutePath != "/v1/account")
-                    Answer(context, 404, "{\"error\":\"not_found\"}");
+                    JsonAnswer.Send(context, 404, "{\"error\":\"not_found\"}");
                 else if (accounts.TryGetValue(key, out string account))
-                    Answer(context, 200, account);
+                    JsonAnswer.Send(context, 200, account);
                 else
-                    Answer(context, 401, "{\"error\":\"invalid_key\"}");
+                    JsonAnswer.Send(context, 401, "{\"error\":\"invalid_key\"}");
             }
-        }
-
-        static void Answer(HttpListenerContext context, int status, string json)
-        {
-            byte[] body = Encoding.UTF8.GetBytes(json);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
     }
 }

@@ -3,7 +3,7 @@
 // /api/exchange, /api/redeem and /api/refresh always refuse. It never issues a token.
 using System;
 using System.Net;
-using System.Text;
+using StandIns;
 
 namespace ProServer
 {
@@ -22,23 +22,13 @@ namespace ProServer
                 Console.WriteLine(context.Request.HttpMethod + " " + path);
                 switch (path)
                 {
-                    case "/api/status": Answer(context, 200, "{\"ok\":true}"); break;
-                    case "/api/redeem": Answer(context, 400, "{\"error\":\"invalid_code\"}"); break;
-                    case "/api/exchange": Answer(context, 400, "{\"error\":\"invalid_grant\"}"); break;
-                    case "/api/refresh": Answer(context, 401, "{\"error\":\"invalid_refresh\"}"); break;
-                    default: Answer(context, 404, "{\"error\":\"not_found\"}"); break;
+                    case "/api/status": JsonAnswer.Send(context, 200, "{\"ok\":true}"); break;
+                    case "/api/redeem": JsonAnswer.Send(context, 400, "{\"error\":\"invalid_code\"}"); break;
+                    case "/api/exchange": JsonAnswer.Send(context, 400, "{\"error\":\"invalid_grant\"}"); break;
+                    case "/api/refresh": JsonAnswer.Send(context, 401, "{\"error\":\"invalid_refresh\"}"); break;
+                    default: JsonAnswer.Send(context, 404, "{\"error\":\"not_found\"}"); break;
                 }
             }
-        }
-
-        static void Answer(HttpListenerContext context, int status, string json)
-        {
-            byte[] body = Encoding.UTF8.GetBytes(json);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
     }
 }

@@ -103,6 +103,13 @@ namespace LosSantosAlive.API.Tests
             Assert.True(pending.Wait(5000));
             Assert.False(pending.Result.Success);
             Assert.Equal("blocked", pending.Result.Reason);
+
+            // A pipe that drops completes what is still awaited.
+            pending = LsaApi.ExecuteActionAsync(witness, LsaActions.Kneel);
+            Agent.Next("executeAction");
+            Agent.Drop();
+            Assert.True(pending.Wait(5000));
+            Assert.Equal("api_disconnected", pending.Result.Reason);
         }
 
         [Fact]

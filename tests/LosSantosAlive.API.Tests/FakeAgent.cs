@@ -101,10 +101,10 @@ namespace LosSantosAlive.API.Tests
 
         public void Dispose()
         {
+            // The next test starts the client again at once, so the loops of this start must leave
+            // the next one's connection alone.
             LsaApi.Shutdown();
             Agent.Dispose();
-            // The client's connector notices the shutdown within one retry, 1.75 seconds at most.
-            Thread.Sleep(2000);
         }
 
         /// <summary>Waits for a condition set on the API's fiber.</summary>

@@ -35,6 +35,11 @@ namespace LosSantosAlive.API.Internal
         private static volatile bool initialized;
         private static volatile bool shuttingDown;
         private static volatile bool connected;
+        /// <summary>
+        /// Counts the starts. Each loop keeps the start it belongs to and leaves once a later one
+        /// has begun, so a Shutdown followed at once by Initialize never runs two sets side by side.
+        /// </summary>
+        private static volatile int generation;
         private static string configuredIntegrationId = "";
         private static GameFiber dispatchFiber;
 
@@ -110,12 +115,13 @@ namespace LosSantosAlive.API.Internal
                 initialized = true;
                 // Reset so that a client shut down earlier can start again.
                 shuttingDown = false;
-                dispatchFiber = GameFiber.StartNew(DispatchLoop, "LosSantosAlive.API Dispatch");
-                writerThread = new Thread(WriterLoop);
+                int run = ++generation;
+                dispatchFiber = GameFiber.StartNew(() => DispatchLoop(run), "LosSantosAlive.API Dispatch");
+                writerThread = new Thread(() => WriterLoop(run));
                 writerThread.IsBackground = true;
                 writerThread.Name = "LosSantosAlive.API Pipe Writer";
                 writerThread.Start();
-                connectionThread = new Thread(ConnectionLoop);
+                connectionThread = new Thread(() => ConnectionLoop(run));
                 connectionThread.IsBackground = true;
                 connectionThread.Name = "LosSantosAlive.API Pipe Connector";
                 connectionThread.Start();
@@ -755,9 +761,9 @@ namespace LosSantosAlive.API.Internal
             initialized = false;
         }
 
-        private static void ConnectionLoop()
+        private static void ConnectionLoop(int run)
         {
-            while (!shuttingDown)
+            while (!shuttingDown && run == generation)
             {
                 // While connected, this polls every 250 ms. A failed read or write calls
                 // ClosePipe, which clears connected so the next pass reconnects.
@@ -767,11 +773,12 @@ namespace LosSantosAlive.API.Internal
                     continue;
                 }
 
+                NamedPipeClientStream nextPipe = null;
                 try
                 {
                     // One attempt per pass: wait up to 750 ms for the host's pipe. On any failure,
                     // release the transport and retry after 1 s.
-                    NamedPipeClientStream nextPipe = new NamedPipeClientStream(".", "LosSantosAlive.Api.V1", PipeDirection.InOut, PipeOptions.Asynchronous);
+                    nextPipe = new NamedPipeClientStream(".", "LosSantosAlive.Api.V1", PipeDirection.InOut, PipeOptions.Asynchronous);
                     nextPipe.Connect(750);
                     StreamReader nextReader = new StreamReader(nextPipe);
                     StreamWriter nextWriter = new StreamWriter(nextPipe);
@@ -780,7 +787,7 @@ namespace LosSantosAlive.API.Internal
                     // handshake, because Send refuses every message until connected is true.
                     lock (Sync)
                     {
-                        if (shuttingDown)
+                        if (shuttingDown || run != generation)
                         {
                             // Do not let a shutdown race leak or restart the
                             // transport after the fiber has restored state.
@@ -800,27 +807,30 @@ namespace LosSantosAlive.API.Internal
                     Send(new ApiWireMessage { Type = "hello", ApiVersion = "1.0", ClientId = ClientId });
                     ResendAllActionGroups();
                     ResendAllDefinitions();
-                    readerThread = new Thread(ReadLoop);
+                    readerThread = new Thread(() => ReadLoop(run));
                     readerThread.IsBackground = true;
                     readerThread.Name = "LosSantosAlive.API Pipe Reader";
                     readerThread.Start();
                 }
                 catch
                 {
-                    ClosePipe();
+                    // A pipe that never connected was never published, so ClosePipe can't free it;
+                    // the published pipe is another start's once a later one has begun.
+                    try { if (nextPipe != null) nextPipe.Dispose(); } catch { }
+                    if (run == generation) ClosePipe();
                     Thread.Sleep(1000);
                 }
             }
         }
 
-        private static void WriterLoop()
+        private static void WriterLoop(int run)
         {
-            while (!shuttingDown)
+            while (!shuttingDown && run == generation)
             {
                 // The 250 ms timeout rechecks shuttingDown even when no Set arrives. Each wake
                 // drains the whole queue.
                 OutboundSignal.WaitOne(250);
-                if (shuttingDown) return;
+                if (shuttingDown || run != generation) return;
 
                 while (!shuttingDown)
                 {
@@ -864,9 +874,10 @@ namespace LosSantosAlive.API.Internal
         /// <summary>
         /// Runs on its own thread for each connection and only queues parsed messages; they are
         /// handled on the dispatch fiber. A null line means the host closed the pipe. However the
-        /// loop ends, ClosePipe in finally clears connected so the connector tries again.
+        /// loop ends, ClosePipe in finally clears connected so the connector tries again, unless a
+        /// later start has begun, whose pipe this reader leaves alone.
         /// </summary>
-        private static void ReadLoop()
+        private static void ReadLoop(int run)
         {
             try
             {
@@ -898,7 +909,7 @@ namespace LosSantosAlive.API.Internal
             }
             finally
             {
-                ClosePipe();
+                if (run == generation) ClosePipe();
             }
         }
 
@@ -907,9 +918,9 @@ namespace LosSantosAlive.API.Internal
         /// on a pipe thread. Each yield allows one pass, and an exception is logged without ending
         /// the loop.
         /// </summary>
-        private static void DispatchLoop()
+        private static void DispatchLoop(int run)
         {
-            while (!shuttingDown)
+            while (!shuttingDown && run == generation)
             {
                 try
                 {
@@ -1528,7 +1539,8 @@ namespace LosSantosAlive.API.Internal
         /// <summary>
         /// Can run more than once and from any thread. The fields are swapped to null under Sync,
         /// so only the first call disposes a given set of streams. Queued outbound messages are
-        /// discarded and the writer is woken so it sees the disconnect.
+        /// discarded and the writer is woken so it sees the disconnect. Closing an open pipe
+        /// completes the awaitable callbacks with "api_disconnected", as nothing will answer them.
         /// </summary>
         private static void ClosePipe()
         {
@@ -1553,6 +1565,7 @@ namespace LosSantosAlive.API.Internal
             try { if (localReader != null) localReader.Dispose(); } catch { }
             try { if (localWriter != null) localWriter.Dispose(); } catch { }
             try { if (localPipe != null) localPipe.Dispose(); } catch { }
+            if (localPipe != null) CompleteAwaitablesForTransportFailure("api_disconnected");
         }
 
         /// <summary>

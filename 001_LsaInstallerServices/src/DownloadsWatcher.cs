@@ -153,7 +153,7 @@ namespace LsaInstaller.Services
             try
             {
                 Dictionary<Dependency, Version> found = DependencyInstaller.Inspect(path);
-                if (found.Count == 0) return;
+                if (found.Count == 0) { _reported.TryRemove(path, out _); return; }
 
                 // Relevant means not installed yet, and either new enough or,
                 // where the file tells no version, missing outright.
@@ -171,7 +171,7 @@ namespace LsaInstaller.Services
                         : state == Requirements.State.Missing;
                 }).ToList();
 
-                if (relevant.Count == 0) return;
+                if (relevant.Count == 0) { _reported.TryRemove(path, out _); return; }
 
                 // versions and label are keyed by dependency id, with "" for a file that carries
                 // no version.

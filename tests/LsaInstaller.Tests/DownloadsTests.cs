@@ -40,6 +40,12 @@ namespace LsaInstaller.Tests
                 Assert.Equal(new object[] { "policingRedefined" }, Json.Of(second)["ids"]);
                 Assert.Equal(true, Json.Of(second)["fresh"]);
                 Assert.False(found.TryTake(out _, TimeSpan.FromSeconds(2)));
+
+                // A file passed over while its requirement was installed is announced once it is missing.
+                File.Delete(Path.Combine(game, @"plugins\DamageTrackingFramework.dll"));
+                Temp.Write(Path.Combine(downloads, "DamageTrackingFramework.dll"), "finished");
+                Assert.True(found.TryTake(out object third, TimeSpan.FromSeconds(15)));
+                Assert.Equal(new object[] { "damageTrackingFramework" }, Json.Of(third)["ids"]);
             }
         }
     }

@@ -186,8 +186,12 @@ namespace LsaInstaller.Services
 
         private static async Task DownloadAsync(string url, string target, string expectedSha256)
         {
-            using (var response = await Downloader.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+            // A mirror that takes the connection and never answers is as dead as a silent body:
+            // the same 30 seconds apply to the headers, and the timer stops once they are in.
+            using (var headers = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+            using (var response = await Downloader.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, headers.Token).ConfigureAwait(false))
             {
+                headers.CancelAfter(Timeout.Infinite);
                 response.EnsureSuccessStatusCode();
                 // Without a Content-Length header, total is 0 and listeners receive (received, 0).
                 var total = response.Content.Headers.ContentLength ?? 0;
@@ -203,9 +207,9 @@ namespace LsaInstaller.Services
                         // A dropped connection leaves the stream open and yields nothing forever; a
                         // download that has gone silent isn't slow, it's dead.
                         var readTask = source.ReadAsync(buffer, 0, buffer.Length);
-                        // The HttpClient has no overall timeout, so this per-read timer is the
-                        // only limit. It restarts on every read, so a long but steady download
-                        // never trips it.
+                        // The HttpClient has no overall timeout, so past the headers this per-read
+                        // timer is the only limit. It restarts on every read, so a long but steady
+                        // download never trips it.
                         var watchdog = Task.Delay(TimeSpan.FromSeconds(30));
                         // The stall IOException sends EnsureCoreAsync on to the next mirror.
                         if (await Task.WhenAny(readTask, watchdog).ConfigureAwait(false) != readTask)

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using LsaInstaller.Services;
 using Xunit;
 
@@ -10,11 +12,21 @@ namespace LsaInstaller.Tests
         [Fact]
         public void FailsOfflineThenAdoptsOnlyThePinnedBuild()
         {
+            // Every download here goes through a proxy that takes the connection and never answers.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
             Assert.Equal("v22.12.0", NodeRuntime.Version);
             if (File.Exists(NodeRuntime.CachedExe)) File.Delete(NodeRuntime.CachedExe);
+            var ensure = NodeRuntime.EnsureAsync();
+            var first = silent.AcceptTcpClientAsync();
+            Assert.True(first.Wait(10000));
+            Environment.SetEnvironmentVariable("https_proxy", null);
 
-            // No network here: every mirror fails and the message says what to do.
-            var offline = Assert.ThrowsAny<AggregateException>(() => NodeRuntime.EnsureAsync().Wait()).GetBaseException();
+            // Each mirror gives up waiting for an answer, and the message says what to do.
+            var offline = Assert.ThrowsAny<AggregateException>(() => ensure.Wait(TimeSpan.FromSeconds(90))).GetBaseException();
+            first.Result.Close();
+            silent.Stop();
             Assert.IsType<InstallerException>(offline);
             Assert.StartsWith("Couldn't download Node.js, which LSA's voice server runs on. Check your internet connection and click Install again.", offline.Message);
 

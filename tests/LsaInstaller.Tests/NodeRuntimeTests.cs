@@ -10,7 +10,7 @@ namespace LsaInstaller.Tests
     public class NodeRuntimeTests
     {
         [Fact]
-        public void FailsOfflineThenAdoptsOnlyThePinnedBuild()
+        public void GivesUpOnSilentMirrorsThenAdoptsOnlyThePinnedBuild()
         {
             // Every download here goes through a proxy that takes the connection and never answers.
             var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -24,11 +24,11 @@ namespace LsaInstaller.Tests
             Environment.SetEnvironmentVariable("https_proxy", null);
 
             // Each mirror gives up waiting for an answer, and the message says what to do.
-            var offline = Assert.ThrowsAny<AggregateException>(() => ensure.Wait(TimeSpan.FromSeconds(90))).GetBaseException();
+            var failed = Assert.ThrowsAny<AggregateException>(() => ensure.Wait(TimeSpan.FromSeconds(90))).GetBaseException();
             first.Result.Close();
             silent.Stop();
-            Assert.IsType<InstallerException>(offline);
-            Assert.StartsWith("Couldn't download Node.js, which LSA's voice server runs on. Check your internet connection and click Install again.", offline.Message);
+            Assert.IsType<InstallerException>(failed);
+            Assert.StartsWith("Couldn't download Node.js, which LSA's voice server runs on. Check your internet connection and click Install again.", failed.Message);
 
             string other = Temp.Write(Path.Combine(Temp.Folder(), "node.exe"), "not node");
             Assert.False(NodeRuntime.TryAdopt(other));

@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 
 dotnet build LosSantosAlive.slnx -nologo -v q
 for project in LsaInstaller LsaLink; do
-  dotnet build "001_LsaInstallerServices/$project.csproj" -p:WebView2StandIn=false -nologo -v q
+  dotnet build "LsaInstaller/$project.csproj" -p:WebView2StandIn=false -nologo -v q
 done
 
 # NodeRuntime's test adopts a real node.exe of the pinned build; the npm package holds that same file.

@@ -11,19 +11,19 @@ namespace LsaInstaller
         /// <summary>
         /// Absent or null fields become empty strings, and every value is trimmed.
         /// </summary>
-        public InstallRequest(Dictionary<string, object> d)
+        public InstallRequest(Dictionary<string, object> args)
         {
-            string k(string key) => d.TryGetValue(key, out var v) ? v?.ToString()?.Trim() ?? "" : "";
-            GtaPath = k("gtaPath");
+            string arg(string key) => args.TryGetValue(key, out var value) ? value?.ToString()?.Trim() ?? "" : "";
+            GtaPath = arg("gtaPath");
             // Any value other than exactly "lspdfr" means story mode, and any provider other than
             // exactly "gemini" means genesis.
-            Mode = k("mode") == "lspdfr" ? "lspdfr" : "story";
-            Provider = k("provider") == "gemini" ? "gemini" : "genesis";
-            GenesisKey = k("genesisKey");
-            GeminiKey = k("geminiKey");
-            TalkKey = k("talkKey");
-            TalkPadButton = k("talkPadButton");
-            Language = k("language");
+            Mode = arg("mode") == "lspdfr" ? "lspdfr" : "story";
+            Provider = arg("provider") == "gemini" ? "gemini" : "genesis";
+            GenesisKey = arg("genesisKey");
+            GeminiKey = arg("geminiKey");
+            TalkKey = arg("talkKey");
+            TalkPadButton = arg("talkPadButton");
+            Language = arg("language");
         }
     }
 }

@@ -111,9 +111,9 @@ namespace LsaInstaller.Services
             List<int> held = _order[slot];
             foreach (var bit in PadButtons.Bits)
             {
-                int mask1 = bit.Key;
-                bool down = (live & mask1) != 0;
-                bool was = held.Contains(mask1);
+                int button = bit.Key;
+                bool down = (live & button) != 0;
+                bool was = held.Contains(button);
 
                 if (down && !was)
                 {
@@ -123,13 +123,13 @@ namespace LsaInstaller.Services
                     // Button bits are never 0, so 0 here means no earlier button is still down.
                     // For example, holding A and then pressing RB gives "A+RB".
                     if (lead != 0) return PadButtons.NameOf(lead) + "+" + bit.Value;
-                    held.Add(mask1);
+                    held.Add(button);
                 }
                 else if (!down && was)
                 {
                     // A pair was already reported when it went down, so a release only answers for
                     // a button pressed alone. Pressing and releasing B gives "B".
-                    held.Remove(mask1);
+                    held.Remove(button);
                     // Everything is up again: a lone press ends here.
                     if (held.Count == 0) return bit.Value;
                 }

@@ -46,7 +46,7 @@ namespace LsaInstaller.Services
 
             // Paths are grouped after Validate has made them absolute and restored their casing,
             // so a folder reported by several launchers or registry views appears once.
-            var valid = candidates.Select(j => Validate(j.Path, j.Platform, j.EditionHint))
+            var valid = candidates.Select(c => Validate(c.Path, c.Platform, c.EditionHint))
                 .Where(r => r.valid)
                 .GroupBy(r => r.path.TrimEnd('\\').ToLowerInvariant())
                 .Select(g => g.First())
@@ -278,14 +278,11 @@ namespace LsaInstaller.Services
                 try { doc = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(itemFile)); }
                 catch { continue; }
 
-                object n;
-                object temp;
                 // Uses DisplayName, then AppName, and an empty string when neither is present or
                 // both are null.
-                var name = (doc.TryGetValue("DisplayName", out n) ? n : doc.TryGetValue("AppName", out temp) ? temp : "")
+                var name = (doc.TryGetValue("DisplayName", out var displayName) ? displayName : doc.TryGetValue("AppName", out var appName) ? appName : "")
                     ?.ToString() ?? "";
-                object v;
-                var location = doc.TryGetValue("InstallLocation", out v) ? v?.ToString() : null;
+                var location = doc.TryGetValue("InstallLocation", out var installLocation) ? installLocation?.ToString() : null;
                 if (string.IsNullOrEmpty(location) ||
                     !Regex.IsMatch(name, "grand theft auto v", RegexOptions.IgnoreCase))
                     continue;

@@ -184,7 +184,7 @@ namespace LosSantosAlive.API.Internal
             Send(new ApiWireMessage
             {
                 Type = "clearAction",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId ?? "",
                 ActionName = actionName ?? ""
@@ -212,7 +212,7 @@ namespace LosSantosAlive.API.Internal
             }
 
             StopIntegrationLocalLifecycles(integrationId, "integration_cleared");
-            Send(new ApiWireMessage { Type = "clearActions", ApiVersion = "1.0", ClientId = ClientId, IntegrationId = integrationId });
+            Send(new ApiWireMessage { Type = "clearActions", ApiVersion = LsaApi.ApiVersion, ClientId = ClientId, IntegrationId = integrationId });
             return keys.Count;
         }
 
@@ -251,7 +251,7 @@ namespace LosSantosAlive.API.Internal
             if (!Send(new ApiWireMessage
             {
                 Type = "defineActionGroup",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = normalizedIntegrationId,
                 GroupId = normalizedGroupId
@@ -286,7 +286,7 @@ namespace LosSantosAlive.API.Internal
             Send(new ApiWireMessage
             {
                 Type = "clearActionGroup",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = normalizedIntegrationId,
                 GroupId = normalizedGroupId
@@ -322,7 +322,7 @@ namespace LosSantosAlive.API.Internal
             Send(new ApiWireMessage
             {
                 Type = subscribe ? "subscribeActionGroupAll" : "unsubscribeActionGroupAll",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = group.IntegrationId,
                 GroupId = group.GroupId
@@ -361,7 +361,7 @@ namespace LosSantosAlive.API.Internal
             Send(new ApiWireMessage
             {
                 Type = subscribe ? "subscribePedActionGroup" : "unsubscribePedActionGroup",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = group.IntegrationId,
                 GroupId = group.GroupId,
@@ -382,7 +382,7 @@ namespace LosSantosAlive.API.Internal
             return Send(new ApiWireMessage
             {
                 Type = "stopAction",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 SourcePedId = pedId,
                 IntegrationId = integrationId,
@@ -409,7 +409,7 @@ namespace LosSantosAlive.API.Internal
             return Send(new ApiWireMessage
             {
                 Type = "injectContextUpdate",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 SourcePedId = pedId,
@@ -435,7 +435,7 @@ namespace LosSantosAlive.API.Internal
             return Send(new ApiWireMessage
             {
                 Type = "setPromptContext",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 SourcePedId = pedId,
@@ -461,7 +461,7 @@ namespace LosSantosAlive.API.Internal
             return Send(new ApiWireMessage
             {
                 Type = "clearPromptContext",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 SourcePedId = pedId,
@@ -480,7 +480,7 @@ namespace LosSantosAlive.API.Internal
             return Send(new ApiWireMessage
             {
                 Type = "clearPromptContexts",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 SourcePedId = pedId,
@@ -544,7 +544,7 @@ namespace LosSantosAlive.API.Internal
             bool sent = Send(new ApiWireMessage
             {
                 Type = "executeAction",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 InvocationId = invocationId,
@@ -614,7 +614,7 @@ namespace LosSantosAlive.API.Internal
             bool sent = Send(new ApiWireMessage
             {
                 Type = "requestSpecialTurn",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = integrationId,
                 CompletionId = completionId,
@@ -736,7 +736,7 @@ namespace LosSantosAlive.API.Internal
                 if (local != null) local.WriteLine(ApiProtocol.Serialize(new ApiWireMessage
                 {
                     Type = "clientDisconnect",
-                    ApiVersion = "1.0",
+                    ApiVersion = LsaApi.ApiVersion,
                     ClientId = ClientId
                 }));
             }
@@ -804,7 +804,7 @@ namespace LosSantosAlive.API.Internal
                     // Order matters. Hello goes first, then custom groups, then definitions, so a
                     // definition that names a custom group reaches the host after that group. The
                     // reader thread starts only after this replay has been queued.
-                    Send(new ApiWireMessage { Type = "hello", ApiVersion = "1.0", ClientId = ClientId });
+                    Send(new ApiWireMessage { Type = "hello", ApiVersion = LsaApi.ApiVersion, ClientId = ClientId });
                     ResendAllActionGroups();
                     ResendAllDefinitions();
                     readerThread = new Thread(() => ReadLoop(run));
@@ -1318,7 +1318,7 @@ namespace LosSantosAlive.API.Internal
                 Send(new ApiWireMessage
                 {
                     Type = "stopAction",
-                    ApiVersion = "1.0",
+                    ApiVersion = LsaApi.ApiVersion,
                     ClientId = ClientId,
                     SourcePedId = lifecycle.Context.SourcePedId ?? "",
                     IntegrationId = lifecycle.Definition.IntegrationId ?? "",
@@ -1338,7 +1338,7 @@ namespace LosSantosAlive.API.Internal
             Send(new ApiWireMessage
             {
                 Type = "defineAction",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 IntegrationId = definition.IntegrationId ?? "",
                 ActionName = definition.ActionName ?? "",
@@ -1379,7 +1379,7 @@ namespace LosSantosAlive.API.Internal
                 Send(new ApiWireMessage
                 {
                     Type = "defineActionGroup",
-                    ApiVersion = "1.0",
+                    ApiVersion = LsaApi.ApiVersion,
                     ClientId = ClientId,
                     IntegrationId = group.IntegrationId,
                     GroupId = group.GroupId
@@ -1389,7 +1389,7 @@ namespace LosSantosAlive.API.Internal
                     Send(new ApiWireMessage
                     {
                         Type = "subscribeActionGroupAll",
-                        ApiVersion = "1.0",
+                        ApiVersion = LsaApi.ApiVersion,
                         ClientId = ClientId,
                         IntegrationId = group.IntegrationId,
                         GroupId = group.GroupId
@@ -1400,7 +1400,7 @@ namespace LosSantosAlive.API.Internal
                     Send(new ApiWireMessage
                     {
                         Type = "subscribePedActionGroup",
-                        ApiVersion = "1.0",
+                        ApiVersion = LsaApi.ApiVersion,
                         ClientId = ClientId,
                         IntegrationId = group.IntegrationId,
                         GroupId = group.GroupId,
@@ -1449,7 +1449,7 @@ namespace LosSantosAlive.API.Internal
             ApiWireMessage result = new ApiWireMessage
             {
                 Type = "actionResult",
-                ApiVersion = "1.0",
+                ApiVersion = LsaApi.ApiVersion,
                 ClientId = ClientId,
                 InvocationId = source == null ? "" : (source.InvocationId ?? ""),
                 IntegrationId = source == null ? "" : (source.IntegrationId ?? ""),

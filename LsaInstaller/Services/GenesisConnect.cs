@@ -13,9 +13,6 @@ namespace LsaInstaller.Services
     // code is exchanged here for the key.
     internal sealed class GenesisConnect
     {
-        /// <summary>
-        /// The sign-in URL spells this same value inline, so the two must change together.
-        /// </summary>
         private const string ClientId = "lsa-installer";
         private readonly LoopbackSignIn _signIn = new LoopbackSignIn();
 
@@ -26,7 +23,7 @@ namespace LsaInstaller.Services
             try
             {
                 // A non-success answer, a network failure and the timeout all read as unavailable.
-                using (var r = await Http.Client.GetAsync("https://app.genesisgateway.stream/api/connect/status").ConfigureAwait(false))
+                using (var r = await Http.Client.GetAsync(Genesis.AppUrl + "/api/connect/status").ConfigureAwait(false))
                     return r.IsSuccessStatusCode;
             }
             catch { return false; }
@@ -39,7 +36,7 @@ namespace LsaInstaller.Services
         {
             var result = await _signIn.RunAsync(
                 (port, state, challenge) =>
-                    "https://app.genesisgateway.stream/connect?client=lsa-installer"
+                    Genesis.AppUrl + "/connect?client=" + ClientId
                   + "&port=" + port + "&state=" + state + "&code_challenge=" + challenge,
                 "Connected! You can close this tab and return to the Los Santos Alive installer.",
                 _ => "Sign-in was cancelled. You can close this tab and return to the installer."
@@ -65,7 +62,7 @@ namespace LsaInstaller.Services
                       device_id = DeviceId(), device_name = Environment.MachineName });
 
             using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
-            using (var response = await Http.Client.PostAsync("https://app.genesisgateway.stream/api/connect/exchange", content).ConfigureAwait(false))
+            using (var response = await Http.Client.PostAsync(Genesis.AppUrl + "/api/connect/exchange", content).ConfigureAwait(false))
             {
                 var json = Http.ParseJson(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 string key = Http.At(json, "apiKey") as string;

@@ -17,7 +17,7 @@ namespace LsaInstaller.Services
         {
             ["lsaPro"] = "https://www.patreon.com/cw/ExampleCreator",
             ["discord"] = "https://discord.gg/exampleinvite",
-            ["genesisApp"] = "https://app.genesisgateway.stream",
+            ["genesisApp"] = Genesis.AppUrl,
             ["genesisSite"] = "https://genesisgateway.stream",
             ["geminiKeys"] = "https://aistudio.google.com/api-keys",
             ["ragePluginHook"] = "https://ragepluginhook.net/Downloads.aspx",

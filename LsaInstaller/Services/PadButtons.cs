@@ -9,9 +9,6 @@ namespace LsaInstaller.Services
     internal static class PadButtons
     {
         public const string None = "None";
-        /// <summary>
-        /// These two must match the LT and RT entries in Bits, or NameOf cannot name a trigger.
-        /// </summary>
         public const int LeftTriggerBit = 65536;
         public const int RightTriggerBit = 131072;
         public const int TriggerThreshold = 30;
@@ -62,8 +59,8 @@ namespace LsaInstaller.Services
             new KeyValuePair<int, string>(32768, "Y"),
             new KeyValuePair<int, string>(256, "LB"),
             new KeyValuePair<int, string>(512, "RB"),
-            new KeyValuePair<int, string>(65536, "LT"),
-            new KeyValuePair<int, string>(131072, "RT"),
+            new KeyValuePair<int, string>(LeftTriggerBit, "LT"),
+            new KeyValuePair<int, string>(RightTriggerBit, "RT"),
             new KeyValuePair<int, string>(32, "Back"),
             new KeyValuePair<int, string>(16, "Start"),
             new KeyValuePair<int, string>(64, "LS"),

@@ -1120,8 +1120,7 @@ namespace LosSantosAlive.API.Internal
             if (pedId.Length == 0) return null;
             try
             {
-                Ped[] peds = World.GetAllPeds();
-                foreach (Ped ped in peds)
+                foreach (Ped ped in World.GetAllPeds())
                 {
                     if (ped == null || !ped.Exists()) continue;
                     if (string.Equals(ped.Handle.ToString(), pedId, StringComparison.OrdinalIgnoreCase)) return ped;
@@ -1446,7 +1445,7 @@ namespace LosSantosAlive.API.Internal
         /// </summary>
         private static void SendInvocationResult(ApiWireMessage source, bool success, string reason)
         {
-            ApiWireMessage result = new ApiWireMessage
+            Send(new ApiWireMessage
             {
                 Type = "actionResult",
                 ApiVersion = LsaApi.ApiVersion,
@@ -1457,8 +1456,7 @@ namespace LosSantosAlive.API.Internal
                 SourcePedId = source == null ? "" : (source.SourcePedId ?? ""),
                 Enabled = success,
                 Reason = reason ?? ""
-            };
-            Send(result);
+            });
         }
 
         /// <summary>

@@ -33,10 +33,10 @@ namespace LsaInstaller.Services
                         // Google's own error.message is shown when the body carries one.
                         string message = Http.At(Http.At(Http.ParseJson(
                             await response.Content.ReadAsStringAsync().ConfigureAwait(false)), "error")
-                            as System.Collections.Generic.Dictionary<string, object>, "message") as string
+                            as Dictionary<string, object>, "message") as string
                             ?? "Google rejected this key.";
 
-                        return new { valid = false, status = "invalid", message = message };
+                        return new { valid = false, status = "invalid", message };
                     }
                 }
             }

@@ -60,7 +60,7 @@ namespace LsaInstaller.Services
                         // fields or an unparseable value give 0, which reports as empty.
                         decimal available = ToDecimal(Http.At(account, "availableUsd") ?? Http.At(account, "balanceUsd"));
                         // Only a JSON true sets the hold; the string "true" does not.
-                        bool hold = Http.At(account, "paymentHold") is bool && (bool)Http.At(account, "paymentHold");
+                        bool hold = Http.At(account, "paymentHold") is true;
 
                         // Hold is checked before credit, so a held account with no balance reports
                         // hold.

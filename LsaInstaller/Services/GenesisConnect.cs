@@ -44,12 +44,11 @@ namespace LsaInstaller.Services
             // A null code is reported as cancelled, and no exchange is attempted.
             if (result.Code == null) return new { ok = false, cancelled = true };
 
-            string key; bool trial;
-            (key, trial) = await ExchangeAsync(result.Code, result.Verifier).ConfigureAwait(false);
+            var (key, trial) = await ExchangeAsync(result.Code, result.Verifier).ConfigureAwait(false);
 
             // Check the new key before handing it back.
             object info = await Genesis.ValidateAsync(key).ConfigureAwait(false);
-            return new { ok = true, key, info, trial = trial };
+            return new { ok = true, key, info, trial };
         }
 
         // Trades the sign-in code for a key. The trial counts as granted only
@@ -72,7 +71,7 @@ namespace LsaInstaller.Services
                     throw new InstallerException("Genesis sign-in didn't complete. Try again.");
 
                 // A missing trial object or any status other than exactly "granted" gives false.
-                string status = Http.At(Http.At(json, "trial") as System.Collections.Generic.Dictionary<string, object>, "status") as string;
+                string status = Http.At(Http.At(json, "trial") as Dictionary<string, object>, "status") as string;
                 return (key, status == "granted");
             }
         }

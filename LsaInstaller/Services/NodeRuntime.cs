@@ -123,9 +123,7 @@ namespace LsaInstaller.Services
             {
                 // Reading t.Exception observes the fault so an unawaited prefetch failure isn't
                 // reported as unobserved. The next EnsureAsync sees IsFaulted and starts over.
-                EnsureAsync().ContinueWith(
-                    delegate(Task<string> t) { var ignored = t.Exception; },
-                    TaskContinuationOptions.OnlyOnFaulted);
+                EnsureAsync().ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch { }
         }
@@ -229,8 +227,7 @@ namespace LsaInstaller.Services
                         if (received - lastReport >= 256 * 1024 || received == total)
                         {
                             lastReport = received;
-                            var report = _progress;
-                            if (report != null) report(received, total);
+                            _progress?.Invoke(received, total);
                         }
                     }
                     sha.TransformFinalBlock(new byte[0], 0, 0);

@@ -87,7 +87,7 @@ namespace LsaInstaller.Services
             {
                 case "xbutton1":
                 case "mousebutton4":
-                    return DefaultTalkKey;
+                    return "Mouse4";
                 case "xbutton2":
                 case "mousebutton5":
                     return "Mouse5";

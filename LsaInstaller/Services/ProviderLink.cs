@@ -9,8 +9,8 @@ namespace LsaInstaller.Services
         {
             get
             {
-                // Any other value, or none, selects the second name. This match ignores case, but
-                // Save compares exactly.
+                // Any other value, or none, selects gemini. This match ignores case, but Save
+                // compares exactly.
                 return string.Equals(Program.GetArg("--provider"), "genesis", StringComparison.OrdinalIgnoreCase)
                     ? "genesis" : "gemini";
             }
@@ -38,7 +38,7 @@ namespace LsaInstaller.Services
             provider = provider == "genesis" ? "genesis" : "gemini";
             key = (key ?? "").Trim();
 
-            // Keys are checked after trimming. The second provider needs at least 20 characters.
+            // Keys are checked after trimming. A Gemini key needs at least 20 characters.
             if (provider == "genesis" && !Genesis.LooksLikeKey(key))
                 throw new InstallerException("Connect your Genesis account first.");
             if (provider == "gemini" && key.Length < 20)

@@ -1007,7 +1007,7 @@ namespace LosSantosAlive.API.Internal
 
             // When the handle no longer resolves to a ped, the ped from the original request is
             // reported instead.
-            Ped sourcePed = ResolvePedByHandleString(message.SourcePedId);
+            Ped sourcePed = RageEntityResolver.FindPedByHandleString(message.SourcePedId);
             if (sourcePed == null) sourcePed = callback.SourcePed;
             LsaActionCompletion completion = new LsaActionCompletion
             {
@@ -1082,7 +1082,7 @@ namespace LosSantosAlive.API.Internal
             if (handler == null || message == null) return;
             LsaSpeechStartedEvent evt = new LsaSpeechStartedEvent
             {
-                Ped = ResolvePedByHandleString(message.SourcePedId),
+                Ped = RageEntityResolver.FindPedByHandleString(message.SourcePedId),
                 PedId = message.SourcePedId ?? "",
                 TurnId = message.TurnId ?? "",
                 GenerationId = message.GenerationId
@@ -1097,7 +1097,7 @@ namespace LosSantosAlive.API.Internal
             if (handler == null || message == null) return;
             LsaSpeechEndedEvent evt = new LsaSpeechEndedEvent
             {
-                Ped = ResolvePedByHandleString(message.SourcePedId),
+                Ped = RageEntityResolver.FindPedByHandleString(message.SourcePedId),
                 PedId = message.SourcePedId ?? "",
                 TurnId = message.TurnId ?? "",
                 GenerationId = message.GenerationId,
@@ -1108,26 +1108,6 @@ namespace LosSantosAlive.API.Internal
             };
             try { handler(evt); }
             catch (Exception ex) { Game.LogTrivial("[LosSantosAlive.API] SpeechEnded subscriber failed: " + ex); }
-        }
-
-        /// <summary>
-        /// Scans every ped in the world on each call. Returns null for a blank id, for a ped that
-        /// no longer exists and for any error while enumerating.
-        /// </summary>
-        private static Ped ResolvePedByHandleString(string pedId)
-        {
-            pedId = (pedId ?? "").Trim();
-            if (pedId.Length == 0) return null;
-            try
-            {
-                foreach (Ped ped in World.GetAllPeds())
-                {
-                    if (ped == null || !ped.Exists()) continue;
-                    if (string.Equals(ped.Handle.ToString(), pedId, StringComparison.OrdinalIgnoreCase)) return ped;
-                }
-            }
-            catch { }
-            return null;
         }
 
         /// <summary>

@@ -10,7 +10,10 @@ namespace LosSantosAlive.API.Internal
 
         public static Vehicle FindVehicleByHandleString(string id) => Find(World.GetAllVehicles, id);
 
-        /// <summary>Null for a blank id, an entity that no longer exists, or any error while listing.</summary>
+        /// <summary>
+        /// Lists every entity of the kind on each call. Null for a blank id, an entity that no longer
+        /// exists, or any error while listing.
+        /// </summary>
         private static T Find<T>(Func<T[]> all, string id) where T : Entity
         {
             id = (id ?? "").Trim();
